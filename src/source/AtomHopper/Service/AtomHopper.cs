@@ -19,7 +19,6 @@ using Dorrevio.Net.Managers.Users;
 using Dorrevio.Net.Models.Security.Authentication;
 using Dorrevio.Net.Utility;
 using Dorrevio.Net.Settings;
-using Dorrevio.Net.Models.Agent;
 using Newtonsoft.Json.Linq;
 using Dorrevio.Service.AtomHopper.IdentityXmlDoc;
 using Dorrevio.Service.AtomHopper.NovaXmlDoc;

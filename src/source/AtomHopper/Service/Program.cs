@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 
 using CommandLine;
 using log4net;
@@ -122,6 +121,7 @@ namespace Dorrevio.Service.AtomHopper
             {
                 // Have to do this first, to catch "--help"
                 var progName  = "atomhopper";
+                DorrevioLog.InitConsole(Level.Warn); // so that option errors are shown
                 ParseArguments(_args);
 
                 DorrevioLog.InitLog(DorrevioUtil.GetLogConfig(progName, false));

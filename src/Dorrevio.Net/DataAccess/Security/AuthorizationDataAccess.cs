@@ -1,0 +1,6 @@
+namespace Dorrevio.Net.DataAccess.Security.Authorization
+{
+  public class AuthorizationDataAccess : DataAccessBase
+  {
+  }
+}
