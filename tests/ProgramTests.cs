@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Dorrevio.Service.AtomHopper.Tests
@@ -29,15 +30,16 @@ namespace Dorrevio.Service.AtomHopper.Tests
       return Process.Start(start);
     }
 
-    /// <summary>Runs to the end with the given answer on stdin; returns the exit code and all it printed.</summary>
+    /// <summary>Runs to the end (a minute at most) with the given answer on stdin; returns the exit code and all it printed.</summary>
     private (int Code, string Output) Run(string args, string answer = "")
     {
       using (Process process = Start(args))
       {
         if (answer != null) process.StandardInput.WriteLine(answer); // else it waits at the prompt
-        string output = process.StandardOutput.ReadToEndAsync().Result + process.StandardError.ReadToEnd();
+        Task<string> output = process.StandardOutput.ReadToEndAsync(), error = process.StandardError.ReadToEndAsync();
+        if (!process.WaitForExit(60000)) process.Kill(true); // a hung run fails, not the whole test run
         process.WaitForExit();
-        return (process.ExitCode, output);
+        return (process.ExitCode, output.Result + error.Result);
       }
     }
 
