@@ -44,7 +44,7 @@ namespace Dorrevio.Net.Utility
     public static string GetAppDataFolder(bool systemWide)
     {
       string folder = systemWide ? "/var/lib/cbu"
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "cbu");
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "cbu");
       Directory.CreateDirectory(folder);
       return folder;
     }
