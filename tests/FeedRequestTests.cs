@@ -18,6 +18,7 @@ namespace Dorrevio.Service.AtomHopper.Tests
   public class FeedRequestTests
   {
     private readonly List<(string Url, string Token)> _requests = new List<(string Url, string Token)>();
+    private string _baseUrl;
 
     public FeedRequestTests()
     {
@@ -28,7 +29,7 @@ namespace Dorrevio.Service.AtomHopper.Tests
     public void FeedsAreRequestedWithTheAdminTokenAndResumeFromTheSavedMarker()
     {
       string dir = Cbu.TempDir();
-      Serve(dir, null, () => Cbu.Run(Cbu.WriteSettings(dir, BaseUrl), null, dir, RunMode.FORCE));
+      Serve(dir, null, () => Cbu.Run(Cbu.WriteSettings(dir, _baseUrl), null, dir, RunMode.FORCE));
 
       Assert.Equal("1", Cbu.Scalar("SELECT deleted FROM machine_agents WHERE server_id = 'srv-d'"));
       Assert.Equal(4, _requests.Count);
@@ -36,7 +37,7 @@ namespace Dorrevio.Service.AtomHopper.Tests
       Assert.Contains(_requests, r => r.Url.EndsWith("/identity?direction=forward&limit=1000&search=category:USER"));
       Assert.Equal("urn:uuid:nova-1", File.ReadAllText(Path.Combine(dir, "Nova1-Marker.txt")));
 
-      Serve(dir, null, () => Cbu.Run(Cbu.WriteSettings(dir, BaseUrl), null, dir, RunMode.FORCE));
+      Serve(dir, null, () => Cbu.Run(Cbu.WriteSettings(dir, _baseUrl), null, dir, RunMode.FORCE));
       Assert.EndsWith("/nova?direction=forward&limit=1000&marker=urn:uuid:nova-1", _requests.Last(r => r.Url.Contains("/nova")).Url);
     }
 
@@ -44,24 +45,22 @@ namespace Dorrevio.Service.AtomHopper.Tests
     public void AFeedAnsweringAnHttpErrorIsLoggedAndTheOthersStillRun()
     {
       string dir = Cbu.TempDir();
-      string log = Cbu.Logged(() => Serve(dir, "/cms", () => Cbu.Run(Cbu.WriteSettings(dir, BaseUrl), null, dir, RunMode.FORCE)));
+      string log = Cbu.Logged(() => Serve(dir, "/cms", () => Cbu.Run(Cbu.WriteSettings(dir, _baseUrl), null, dir, RunMode.FORCE)));
 
       Assert.Contains("Feed processing error: ", log);
       Assert.Contains("(500 Internal Server Error)", log);
       Assert.Equal("1", Cbu.Scalar("SELECT deleted FROM machine_agents WHERE server_id = 'srv-d'"));
     }
 
-    private string BaseUrl;
-
     private void Serve(string dir, string failingPath, System.Action run)
     {
       TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
       probe.Start();
-      BaseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+      _baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
       probe.Stop();
       using (HttpListener listener = new HttpListener())
       {
-        listener.Prefixes.Add(BaseUrl + "/");
+        listener.Prefixes.Add(_baseUrl + "/");
         listener.Start();
         Thread server = new Thread(() =>
         {
