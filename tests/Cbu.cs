@@ -34,8 +34,8 @@ namespace Dorrevio.Service.AtomHopper.Tests
     public static void Reset()
     {
       Scalar(@"DELETE FROM users; DELETE FROM machine_agents;
-        INSERT INTO users (username, password, cloud_account_id, identity_token, enabled) VALUES
-          ('atomhopper-agent', SHA2('secret', 256), NULL, NULL, 1), ('alice', SHA2('x', 256), 1001, NULL, 1),
+        INSERT INTO users (username, password, cloud_account_id, identity_token, enabled) VALUES -- the agent's password: secret
+          ('atomhopper-agent', 'e84c7686a680134ec188a9dcf5226920:614772b269d523269833607067f3f9fb28eab3a8d5c8a2eaf6d9c312f7f4b829', NULL, NULL, 1), ('alice', SHA2('x', 256), 1001, NULL, 1),
           ('zed', SHA2('x', 256), 1002, NULL, 1), ('tim', SHA2('x', 256), 2000, 'tok-123', 1),
           ('bob', SHA2('x', 256), 2001, NULL, 1), ('carol', SHA2('x', 256), 2002, NULL, 0), ('dave', SHA2('x', 256), 2003, NULL, 1);
         INSERT INTO machine_agents (server_id) VALUES ('srv-a'), ('srv-b'), ('srv-c'), ('srv-d'), ('srv-e')");

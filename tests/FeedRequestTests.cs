@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -7,13 +8,16 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
+using Dorrevio.Net.Managers.Agent;
+using AuthenticationManager = Dorrevio.Net.Managers.Authentication.AuthenticationManager;
+using Dorrevio.Net.Managers.Users;
 using Dorrevio.Net.Utility;
 
 namespace Dorrevio.Service.AtomHopper.Tests
 {
   /// <summary>
-  /// Feeds fetched from their URLs: a test server on 127.0.0.1 serves tests/feeds/nova.xml at /nova,
-  /// an empty feed elsewhere and the given status at the failing path.
+  /// Feeds fetched from their URLs: a test server on 127.0.0.1 serves tests/feeds/&lt;type&gt;.xml at /&lt;type&gt;,
+  /// with the given status at the failing path.
   /// </summary>
   public class FeedRequestTests
   {
@@ -52,6 +56,47 @@ namespace Dorrevio.Service.AtomHopper.Tests
       Assert.Equal("1", Cbu.Scalar("SELECT deleted FROM machine_agents WHERE server_id = 'srv-d'"));
     }
 
+    [Fact]
+    public void AFailedUpdateSkipsOnlyItsEventAndEachFeedsMarkerIsSavedAfterItsEvents()
+    {
+      string dir = Cbu.TempDir();
+      FailingManagers managers = new FailingManagers(dir, "tok-123", "srv-d");
+      Serve(dir, null, () =>
+      {
+        YamlConfManager.LoadYamlConfiguration(Cbu.WriteSettings(dir, _baseUrl));
+        new AtomHopper(managers, new AuthenticationManager(), managers, null, dir, RunMode.FORCE).RunService();
+      });
+
+      // each update, with the number of marker files saved when it ran: only those of the feeds before it
+      Assert.Equal(new[] { "1001 0", "bob 1", "carol 1", "srv-a 2", "srv-b 2", "srv-f 3" }, managers.Applied);
+      Assert.Equal(4, Directory.GetFiles(dir, "*-Marker.txt").Length);
+    }
+
+    /// <summary>Updates that fail for the given ids and are recorded for the others.</summary>
+    private class FailingManagers : IUserManager, IAgentManager
+    {
+      public readonly List<string> Applied = new List<string>();
+      private readonly string _dir;
+      private readonly string[] _failing;
+
+      public FailingManagers(string dir, params string[] failing)
+      {
+        _dir = dir;
+        _failing = failing;
+      }
+
+      private void Apply(string id)
+      {
+        if (_failing.Contains(id)) throw new InvalidOperationException("update failed");
+        Applied.Add(id + " " + Directory.GetFiles(_dir, "*-Marker.txt").Length);
+      }
+
+      public void UpdateCloudAccountStatus(int cloudAccountId, bool enabled) => Apply(cloudAccountId.ToString());
+      public void UpdateToken(string tokenId, string eventType) => Apply(tokenId);
+      public void UpdateUser(string username, string eventType, string authToken) => Apply(username);
+      public void UpdateServer(string serverId, string eventType, string nextGenId, string publicIp, string tenantId) => Apply(serverId);
+    }
+
     private void Serve(string dir, string failingPath, System.Action run)
     {
       TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -72,8 +117,7 @@ namespace Dorrevio.Service.AtomHopper.Tests
               string path = context.Request.Url.AbsolutePath;
               _requests.Add((context.Request.Url.ToString(), context.Request.Headers["X-Auth-Token"]));
               context.Response.StatusCode = path == failingPath ? 500 : 200;
-              byte[] body = Encoding.UTF8.GetBytes(path == "/nova" ? File.ReadAllText(Path.Combine(Cbu.Feeds, "nova.xml"))
-                : "<feed xmlns=\"http://www.w3.org/2005/Atom\"/>");
+              byte[] body = Encoding.UTF8.GetBytes(File.ReadAllText(Path.Combine(Cbu.Feeds, path.TrimStart('/') + ".xml")));
               context.Response.OutputStream.Write(body, 0, body.Length);
               context.Response.Close();
             }

@@ -37,5 +37,14 @@ namespace Dorrevio.Service.AtomHopper.Tests
 
       Assert.Equal(new[] { "tok" }, new ContentNode(feed, "entry", "content", "id", Atom).GetAllIdentityEvents().Select(e => e.ResourceId));
     }
+
+    [Fact]
+    public void AServersEventWithoutAnExpectedAttributeIsLogged()
+    {
+      string log = Cbu.Logged(() => new ServersRCE("<event id=\"s\" resourceId=\"srv\" resourceName=\"n\">"
+        + "<product action=\"DESTROY\" resourceType=\"SERVER\" nextGenId=\"ng\" publicIp=\"192.0.2.1\"/></event>"));
+
+      Assert.Contains("Servers RCE : An event occurred without an expected attribute or product.", log);
+    }
   }
 }

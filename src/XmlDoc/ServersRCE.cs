@@ -69,8 +69,9 @@ namespace Dorrevio.Service.AtomHopper.IdentityXmlDoc
         }
           
       }
-      catch(Exception)
+      catch(Exception exception)
       {
+        DorrevioException.LogException("Servers RCE : An event occurred without an expected attribute or product.", "EventTag : " + eventTag, ERROR_CODE.GENERIC, ERROR_SEVERITY.CRITICAL, exception);
       }
 
       

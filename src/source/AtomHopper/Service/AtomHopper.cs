@@ -45,6 +45,7 @@ namespace Dorrevio.Service.AtomHopper
         Dictionary<string, string> serverFeedMarkers = null;
         Dictionary<string, string> novaFeedMarkers = null;
         Dictionary<string, string> cmsFeedMarkers = null;
+        List<(string Marker, int FeedPointNo)> markersFetched = new List<(string, int)>(); // saved once their events are processed
 
         string _ns = "http://www.w3.org/2005/Atom";
 
@@ -215,6 +216,7 @@ namespace Dorrevio.Service.AtomHopper
                             DorrevioException.LogException("Process CMS Event error ", "CMS Event CloudAccountId: " + evt.CloudAccountId, ERROR_CODE.DatabaseError, ERROR_SEVERITY.CRITICAL, ex);
                         }
                     }
+                    SaveLastAtomEntriesFetched(AtomHopperFeedType.Cms);
 
                 }
                 catch (Exception ex)
@@ -263,39 +265,46 @@ namespace Dorrevio.Service.AtomHopper
 
                         bool didNothing = true;
 
-                        switch (evt.ResourceType.ToUpperInvariant())
+                        try
                         {
-                            case "TOKEN":
-                                    description = "Invalidating identity token for " + evtType + " event " + eventId;
-                                if (_mMode == RunMode.DRYRUN)
-                                {
-                                    log.Info(evtCloseCountRatio + " (not) " + description + " (dry run)");
-                                }
-                                else
-                                {
-                                    log.Info(evtCloseCountRatio + " " + description);
-                                    _userManager.UpdateToken(resId, evtType);
-                                }
-                                didNothing = false;
+                            switch (evt.ResourceType.ToUpperInvariant())
+                            {
+                                case "TOKEN":
+                                        description = "Invalidating identity token for " + evtType + " event " + eventId;
+                                    if (_mMode == RunMode.DRYRUN)
+                                    {
+                                        log.Info(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                                    }
+                                    else
+                                    {
+                                        log.Info(evtCloseCountRatio + " " + description);
+                                        _userManager.UpdateToken(resId, evtType);
+                                    }
+                                    didNothing = false;
 
-                                break;
+                                    break;
 
-                            case "USER":
-                                description = "Deactivating identity user/cloud account " + resName + ", resource id: " + resId;
-                                if (_mMode == RunMode.DRYRUN)
-                                {
-                                    log.Info(evtCloseCountRatio + " (not) " + description + " (dry run)");
-                                }
-                                else
-                                {
-                                    log.Info(evtCloseCountRatio + " " + description);
-                                    _userManager.UpdateUser(resName, evtType, _feederAuthToken);
-                                }
-                                didNothing = false;
-                                break;
+                                case "USER":
+                                    description = "Deactivating identity user/cloud account " + resName + ", resource id: " + resId;
+                                    if (_mMode == RunMode.DRYRUN)
+                                    {
+                                        log.Info(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                                    }
+                                    else
+                                    {
+                                        log.Info(evtCloseCountRatio + " " + description);
+                                        _userManager.UpdateUser(resName, evtType, _feederAuthToken);
+                                    }
+                                    didNothing = false;
+                                    break;
 
-                            default:
-                                break;
+                                default:
+                                    break;
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            DorrevioException.LogException("AtomHopperNSA | Error processing Identity event: " + evt.EventId, ERROR_CODE.DB_REQUEST_FAILED, ERROR_SEVERITY.CRITICAL, ex);
                         }
 
                         description = "Unexpected resource for cloud account, resource type: " + evt.ResourceType + ", skipping";
@@ -309,6 +318,7 @@ namespace Dorrevio.Service.AtomHopper
                             log.Warn(evtCloseCountRatio + " " + description);
                         }
                     }
+                    SaveLastAtomEntriesFetched(AtomHopperFeedType.Identity);
 
                 }
                 catch (Exception ex)
@@ -390,6 +400,7 @@ namespace Dorrevio.Service.AtomHopper
                             log.Warn(evtCloseCountRatio + " " + description);
                         }
                     }
+                    SaveLastAtomEntriesFetched(AtomHopperFeedType.Servers);
 
                 }
                 catch (Exception ex)
@@ -435,23 +446,31 @@ namespace Dorrevio.Service.AtomHopper
                         string description;
                         if (evt.ResourceType.ToUpperInvariant() == "SERVER")
                         {
-                            description = $"Deactivating server {resId} ({resName}) for event ({evtType})";
-                            if (_mMode == RunMode.DRYRUN)
+                            try
                             {
-                                log.Info(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                                description = $"Deactivating server {resId} ({resName}) for event ({evtType})";
+                                if (_mMode == RunMode.DRYRUN)
+                                {
+                                    log.Info(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                                }
+                                else
+                                {
+                                    log.Info(evtCloseCountRatio + " " + description);
+                                    _agentManager.UpdateServer
+                                    (evt.ResourceId,
+                                        evt.EventType,
+                                        "",
+                                        "",
+                                        "");
+                                }
                             }
-                            else
+                            catch (Exception ex)
                             {
-                                log.Info(evtCloseCountRatio + " " + description);
-                                _agentManager.UpdateServer
-                                (evt.ResourceId,
-                                    evt.EventType,
-                                    "",
-                                    "",
-                                    "");
+                                DorrevioException.LogException("AtomHopperNSA | Error processing Nova event: " + evt.EventId, ERROR_CODE.DB_REQUEST_FAILED, ERROR_SEVERITY.CRITICAL, ex);
                             }
                         }
                     }
+                    SaveLastAtomEntriesFetched(AtomHopperFeedType.Nova);
                 }
                 catch (Exception ex)
                 {
@@ -466,6 +485,7 @@ namespace Dorrevio.Service.AtomHopper
             using (new ScopeLog())
             {
                 List<ResourceChangeEvent> events = new List<ResourceChangeEvent>();
+                markersFetched.Clear();
 
                 if (_mIsTestMode)
                 {
@@ -547,7 +567,7 @@ namespace Dorrevio.Service.AtomHopper
                             {
                                 break;
                             }
-                            SaveLastAtomEntryInFeed(contentNode.LastMarkerFetched, feedType.ToString(), feedPointNo);
+                            markersFetched.Add((contentNode.LastMarkerFetched, feedPointNo));
                             LogFeed(contentNode, feedType);
                             totalEntriesTraversed += contentNode.TotalEntriesTraversed;
                             log.Debug($"Traversed {contentNode.TotalEntriesTraversed} feeds totaling {totalEntriesTraversed} atom entries for {feedType.ToString()} feeds");
@@ -622,6 +642,14 @@ namespace Dorrevio.Service.AtomHopper
             var pretty = Regex.Replace(feed.xmlDoc.Pretty(xmlw), "(resourceId *=)[^ ]*", "${1}REDACTED", RegexOptions.IgnoreCase);
             DorrevioLog.Trace(feedlog, pretty);
         }
+        private void SaveLastAtomEntriesFetched(AtomHopperFeedType feedType)
+        {
+            foreach (var fetched in markersFetched)
+            {
+                SaveLastAtomEntryInFeed(fetched.Marker, feedType.ToString(), fetched.FeedPointNo);
+            }
+        }
+
         private void SaveLastAtomEntryInFeed(string lastMarker, string feedType, int feedPointNo)
         {
             using (new ScopeLog())
