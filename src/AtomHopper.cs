@@ -31,7 +31,7 @@ namespace Dorrevio.Service.AtomHopper
     {
         private static readonly ILog log = LogManager.GetLogger(typeof(Dorrevio.Service.AtomHopper.AtomHopper));
         private static readonly ILog feedlog = LogManager.GetLogger(typeof(Dorrevio.Service.AtomHopper.AtomHopper) + ".Feedlog");
-        private static RunMode _mMode = 0;
+        private static RunMode _mMode = RunMode.INTERACTIVE;
         private IAgentManager _agentManager;
         private IAuthenticationManager _authenticationManager;
         private IUserManager _userManager;
@@ -360,7 +360,6 @@ namespace Dorrevio.Service.AtomHopper
                         string resName = evt?.ResourceName;
                         string resId = evt?.ResourceId;
                         string evtType = evt.EventType;
-                        string resType = evt.ResourceType;
                         bool didNothing = true;
                         string description;
                         if (evt.ResourceType.ToUpperInvariant() == "SERVER")

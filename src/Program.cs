@@ -66,13 +66,13 @@ namespace Dorrevio.Service.AtomHopper
 
         private static void ParseOptions(Options _opts) {
             _mOptions = _opts;
-            _mConfigName = _opts.ConfigName ?? null;
+            _mConfigName = _opts.ConfigName;
             if (!String.IsNullOrEmpty (_mConfigName) && ! File.Exists(_mConfigName)) {
                     log.Fatal ("Config file not found: " + _mConfigName);
                 Environment.Exit (1);
             }
 
-            _mDirPathForFeeds = _opts.DirPathForFeeds ?? null;
+            _mDirPathForFeeds = _opts.DirPathForFeeds;
             if (!String.IsNullOrEmpty (_mDirPathForFeeds) && ! Directory.Exists(_mDirPathForFeeds)) {
                 log.Fatal ("Feeds Directory not found: " + _mDirPathForFeeds);
                 Environment.Exit (1);
@@ -83,8 +83,7 @@ namespace Dorrevio.Service.AtomHopper
 
             // only one of these can be true
             if (new bool[] {_opts.DryRun, _opts.Force, _opts.Interactive}.Count(o=>o) > 1) {
-                string m="Conflicting options. Specify only one of --dryrun, --force, or --interactive. --interactive is the default.";
-                Console.Error.WriteLine(m);
+                Console.Error.WriteLine("Conflicting options. Specify only one of --dryrun, --force, or --interactive. --interactive is the default.");
                 Environment.Exit (1);
             } else if (_opts.DryRun) {
                 _mMode = RunMode.DRYRUN;

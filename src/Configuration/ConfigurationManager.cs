@@ -34,7 +34,6 @@ namespace Dorrevio.Service.AtomHopper.Configuration
     {
       try
       {
-        string SaveFeeds = YamlConfManager.GetScalarValue("appSetting", "SaveFeeds");
         this.SaveFeeds = Convert.ToBoolean(YamlConfManager.GetScalarValue("appSetting", "SaveFeeds"));
         this.IdentityFeedQueryParam = YamlConfManager.GetScalarValue("appSetting", "IdentityFeedQueryParam");
         var atomHopperFeedsI = YamlConfManager.GetList("atomHopperFeeds", "identity");
