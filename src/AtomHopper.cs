@@ -171,7 +171,7 @@ namespace Dorrevio.Service.AtomHopper
                         try
                         {
                             evtsProcessed++;
-                            string evtCloseCountRatio = $"({evtsProcessed}/{cmsEvents.Count})";
+                            string evtCountRatio = $"({evtsProcessed}/{cmsEvents.Count})";
 
                             string description;
                             string account = evt.CloudAccountId;
@@ -190,11 +190,11 @@ namespace Dorrevio.Service.AtomHopper
                                 description = $"Deactivating user for cloud account {cloudaccount} ({name}). Reason: {status}";
                                 if (_mMode == RunMode.DRYRUN)
                                 {
-                                    log.Info(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                                    log.Info(evtCountRatio + " (not) " + description + " (dry run)");
                                 }
                                 else
                                 {
-                                    log.Info(evtCloseCountRatio + " " + description);
+                                    log.Info(evtCountRatio + " " + description);
                                     _userManager.UpdateCloudAccountStatus(cloudaccount, false);
                                 }
                                 didNothing = false;
@@ -203,11 +203,11 @@ namespace Dorrevio.Service.AtomHopper
                             if (_mMode == RunMode.DRYRUN && didNothing)
                             {
                                 // in dry run mode, we are supposed to log (via above code), but not perform requested functions.
-                                log.Warn(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                                log.Warn(evtCountRatio + " (not) " + description + " (dry run)");
                             }
                             else if (didNothing)
                             {
-                                log.Warn(evtCloseCountRatio + " " + description);
+                                log.Warn(evtCountRatio + " " + description);
                             }
 
                         }
@@ -254,7 +254,7 @@ namespace Dorrevio.Service.AtomHopper
                     foreach (var evt in idevents)
                     {
                         evtsprocessed++;
-                        string evtCloseCountRatio = $"({evtsprocessed}/{idevents.Count})";
+                        string evtCountRatio = $"({evtsprocessed}/{idevents.Count})";
                         string description = "";
 
                         // Process Event
@@ -273,11 +273,11 @@ namespace Dorrevio.Service.AtomHopper
                                         description = "Invalidating identity token for " + evtType + " event " + eventId;
                                     if (_mMode == RunMode.DRYRUN)
                                     {
-                                        log.Info(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                                        log.Info(evtCountRatio + " (not) " + description + " (dry run)");
                                     }
                                     else
                                     {
-                                        log.Info(evtCloseCountRatio + " " + description);
+                                        log.Info(evtCountRatio + " " + description);
                                         _userManager.UpdateToken(resId, evtType);
                                     }
                                     didNothing = false;
@@ -288,11 +288,11 @@ namespace Dorrevio.Service.AtomHopper
                                     description = "Deactivating identity user/cloud account " + resName + ", resource id: " + resId;
                                     if (_mMode == RunMode.DRYRUN)
                                     {
-                                        log.Info(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                                        log.Info(evtCountRatio + " (not) " + description + " (dry run)");
                                     }
                                     else
                                     {
-                                        log.Info(evtCloseCountRatio + " " + description);
+                                        log.Info(evtCountRatio + " " + description);
                                         _userManager.UpdateUser(resName, evtType, _feederAuthToken);
                                     }
                                     didNothing = false;
@@ -311,11 +311,11 @@ namespace Dorrevio.Service.AtomHopper
                         if (_mMode == RunMode.DRYRUN && didNothing)
                         {
                             // in dry run mode, we are supposed to log (via above code), but not perform requested functions.
-                            log.Warn(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                            log.Warn(evtCountRatio + " (not) " + description + " (dry run)");
                         }
                         else if (didNothing)
                         {
-                            log.Warn(evtCloseCountRatio + " " + description);
+                            log.Warn(evtCountRatio + " " + description);
                         }
                     }
                     SaveLastAtomEntriesFetched(AtomHopperFeedType.Identity);
@@ -354,7 +354,7 @@ namespace Dorrevio.Service.AtomHopper
                     foreach (var evt in serverevents)
                     {
                         evtsprocessed++;
-                        string evtCloseCountRatio = $"({evtsprocessed}/{serverevents.Count})";
+                        string evtCountRatio = $"({evtsprocessed}/{serverevents.Count})";
 
                         // Process Event
                         string resName = evt?.ResourceName;
@@ -369,11 +369,11 @@ namespace Dorrevio.Service.AtomHopper
                                 description = $"Migrating server {resId} ({resName}) for event ({evtType})";
                                 if (_mMode == RunMode.DRYRUN)
                                 {
-                                    log.Info(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                                    log.Info(evtCountRatio + " (not) " + description + " (dry run)");
                                 }
                                 else
                                 {
-                                    log.Info(evtCloseCountRatio + " " + description);
+                                    log.Info(evtCountRatio + " " + description);
                                     _agentManager.UpdateServer
                                     (evt.ResourceId,
                                         evt.EventType,
@@ -392,11 +392,11 @@ namespace Dorrevio.Service.AtomHopper
                         if (_mMode == RunMode.DRYRUN && didNothing)
                         {
                             // in dry run mode, we are supposed to log (via above code), but not perform requested functions.
-                            log.Warn(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                            log.Warn(evtCountRatio + " (not) " + description + " (dry run)");
                         }
                         else if (didNothing)
                         {
-                            log.Warn(evtCloseCountRatio + " " + description);
+                            log.Warn(evtCountRatio + " " + description);
                         }
                     }
                     SaveLastAtomEntriesFetched(AtomHopperFeedType.Servers);
@@ -435,7 +435,7 @@ namespace Dorrevio.Service.AtomHopper
                     foreach (var evt in novaevents)
                     {
                         evtsprocessed++;
-                        string evtCloseCountRatio = $"({evtsprocessed}/{novaevents.Count})";
+                        string evtCountRatio = $"({evtsprocessed}/{novaevents.Count})";
 
                         // Process Event
                         string resName = evt?.ResourceName;
@@ -450,11 +450,11 @@ namespace Dorrevio.Service.AtomHopper
                                 description = $"Deactivating server {resId} ({resName}) for event ({evtType})";
                                 if (_mMode == RunMode.DRYRUN)
                                 {
-                                    log.Info(evtCloseCountRatio + " (not) " + description + " (dry run)");
+                                    log.Info(evtCountRatio + " (not) " + description + " (dry run)");
                                 }
                                 else
                                 {
-                                    log.Info(evtCloseCountRatio + " " + description);
+                                    log.Info(evtCountRatio + " " + description);
                                     _agentManager.UpdateServer
                                     (evt.ResourceId,
                                         evt.EventType,
